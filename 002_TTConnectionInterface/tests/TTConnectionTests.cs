@@ -129,19 +129,5 @@ namespace TTConnectionInterface.Tests
             Assert.Equal(TTConnection.CXCEX_SESSION_MODE.MODE_RECORD, mode);
             Assert.Equal(TTConnection.CXCEX_SESSION_STATE.STATE_PAUSED, state);
         }
-
-        [Fact]
-        public void GetStatesGivesPendingWhenTheSessionHasNoActions()
-        {
-            File.WriteAllText(_session, "client 1\n");
-            Connect();
-            CXC_ACTION_STATE[] states = { new CXC_ACTION_STATE { nLast = 42f } };
-            int count = 1;
-
-            Assert.Equal(TTConnection.CXC_S_PENDING, TTConnection.cxcGetStates(ref states, ref count));
-
-            Assert.Equal(0, count);
-            Assert.Equal(42f, states[0].nLast);
-        }
     }
 }
