@@ -41,18 +41,17 @@ namespace MediBalancePro
       }
     }
 
+    // Samples stay with the driver until a handler is attached: the thread starts before the
+    // owner can subscribe.
     private bool deliverNext()
     {
       int x, y;
-      if (!MBP_ComPortDll.GetData(out x, out y))
+      DataRecievedEventHandler handler = DataRecieved;
+      if (handler == null || !MBP_ComPortDll.GetData(out x, out y))
       {
         return false;
       }
-      DataRecievedEventHandler handler = DataRecieved;
-      if (handler != null)
-      {
-        handler(this, new DataRecievedEventArgs(x, y));
-      }
+      handler(this, new DataRecievedEventArgs(x, y));
       return true;
     }
 
