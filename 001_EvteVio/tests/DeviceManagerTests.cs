@@ -184,15 +184,14 @@ namespace MediBalancePro.Tests
       Assert.True(_manager.SwitchToMouseMode());
       _manager.Interval = 10;
       WaitForSamples(3);
+      // zoom and sysCal don't apply to the mouse
+      Assert.Equal(new PointF(0.25f, 0.2f), _manager.normalizePoint(new PointF(250, 100), 3, new Rectangle(0, 0, 1000, 500), 2));
       _manager.UseMouseMode = false;
 
       Assert.Equal(Screen.PrimaryScreen.Bounds, _manager.HardwareBounds);
       Assert.Equal(new PointF(120, 45), _received[2].Data);
       Assert.Equal(new PointF(120, 45), _received[2].FilteredData);
       Assert.True(_manager.GetNumberOfValuesInBuffer() >= 3);
-      _manager.UseMouseMode = true;
-      // zoom and sysCal don't apply to the mouse
-      Assert.Equal(new PointF(0.25f, 0.2f), _manager.normalizePoint(new PointF(250, 100), 3, new Rectangle(0, 0, 1000, 500), 2));
     }
 
     [Fact]
