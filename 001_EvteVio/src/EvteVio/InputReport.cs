@@ -5,7 +5,7 @@ namespace EvteVio
     /// </summary>
     public class InputReport
     {
-        public byte[] Buffer { get; private set; }
+        protected byte[] Buffer { get; private set; }
 
         public virtual void SetData(byte[] data)
         {
