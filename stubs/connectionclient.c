@@ -19,7 +19,7 @@
 struct state { float last, min, max; int32_t span; };                         /* 16 bytes */
 struct format { int32_t maskValid, maskChanged, type; float scaleMin, scaleMax, t1, t2; }; /* 28 */
 
-static int initialized, connected, port;
+static int initialized, connected;
 static int client_id, session_mode, session_state;
 static struct state states[MAX_ITEMS];
 static struct format formats[MAX_ITEMS];
@@ -31,13 +31,11 @@ int cxcInitialize(int64_t version)
     return initialized;
 }
 
-/* The port of a real server; the session file has none. */
+/* The port of a real server; the session file needs none. */
 int cxcSetPort(int nPort)
 {
-    if (!initialized)
-        return 0;
-    port = nPort;
-    return 1;
+    (void)nPort;
+    return initialized;
 }
 
 /* address: a BSTR, 16-bit units ending in 0; the path is taken as ASCII. */
