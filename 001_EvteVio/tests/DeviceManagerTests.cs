@@ -18,7 +18,7 @@ namespace MediBalancePro.Tests
     private static readonly IntPtr Window = new IntPtr(1);
     private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
     private readonly string _board;
-    private readonly DeviceManager _manager;
+    private DeviceManager _manager;
     private readonly List<NewDataEventArgs> _received = new List<NewDataEventArgs>();
 
     public DeviceManagerTests()
@@ -178,7 +178,7 @@ namespace MediBalancePro.Tests
     }
 
     [Fact]
-    public void MouseModeSamplesTheCursor()
+    public void MouseModeSamplesTheCursorUntilDisposed()
     {
       Cursor.Position = new Point(120, 45);
       Assert.True(_manager.SwitchToMouseMode());
@@ -186,7 +186,12 @@ namespace MediBalancePro.Tests
       WaitForSamples(3);
       // zoom and sysCal don't apply to the mouse
       Assert.Equal(new PointF(0.25f, 0.2f), _manager.normalizePoint(new PointF(250, 100), 3, new Rectangle(0, 0, 1000, 500), 2));
-      _manager.UseMouseMode = false;
+      _manager.Dispose();
+      Thread.Sleep(20);
+      int count;
+      lock (_received) count = _received.Count;
+      Thread.Sleep(50);
+      Assert.Equal(count, _received.Count);
 
       Assert.Equal(Screen.PrimaryScreen.Bounds, _manager.HardwareBounds);
       Assert.Equal(new PointF(120, 45), _received[2].Data);
@@ -239,7 +244,9 @@ namespace MediBalancePro.Tests
     public void TimeOutAndPendingDataMessages()
     {
       Board();
-      _manager._useThread = false;
+      _manager.Dispose();
+      _manager = new DeviceManager(false, 200);
+      _manager.NewData += (sender, args) => { lock (_received) _received.Add(args); };
       _manager.Connect(Window);
       int timeOuts = 0;
       _manager.DataTimeOut += (sender, args) => timeOuts++;

@@ -65,6 +65,7 @@ namespace MediBalancePro
     private int _bufferLength;
     public bool _useThread;
     private string _logFilePath;
+    private TextWriterTraceListener _traceDumpListener;
 
     // buffer for threads
     private Object _bufferAccessLocker = new Object();
@@ -104,11 +105,11 @@ namespace MediBalancePro
         // The log is appended to a fixed file name inside the directory logFilePath. Other
         // processes may read and write it while it is open.
         FileStream traceDumpFile = new FileStream(logFilePath + "\\mbpDllCs.log", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-        TextWriterTraceListener traceDumpListener = new TextWriterTraceListener(traceDumpFile, "tracer");
+        _traceDumpListener = new TextWriterTraceListener(traceDumpFile, "tracer");
         // AutoFlush and the listener are global to Trace, so they affect every trace writer in the
         // process.
         Trace.AutoFlush = true;
-        Trace.Listeners.Add(traceDumpListener);
+        Trace.Listeners.Add(_traceDumpListener);
       }
       Trace.Write("\r\n*********************************************************************************\r\n");
       Trace.WriteLine(string.Format("{0}: Program Start", System.DateTime.Now));
@@ -136,7 +137,7 @@ namespace MediBalancePro
 
       Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager() 120", System.DateTime.Now));
 
-      _useThread = true;
+      _useThread = useThread;
 		_mirrorX = _mirrorY = true;
       DataFilter = new DF_DepthPass(20);
       _windowHandle = IntPtr.Zero;
@@ -329,8 +330,8 @@ namespace MediBalancePro
     _usbEventHandle = EvteVio.Win32Usb.RegisterForUsbEvents(_windowHandle, UsbDevicesGuid);
     //set _useMouseMode = false
     setUseMouseMode(false);
-    _dataBuffer.Clear();
-    _filteredDataBuffer.Clear();
+    lock (_bufferAccessLocker) _dataBuffer.Clear();
+    lock (_filteredBufferAccessLocker) _filteredDataBuffer.Clear();
     setBufferLength(maxBufferSize);
 
     Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Connect 999 9 : errorCode = {1}", System.DateTime.Now, errorCode));
@@ -348,8 +349,8 @@ namespace MediBalancePro
     Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : SwitchToMouseMode 000", System.DateTime.Now));
     _windowHandle = IntPtr.Zero;
     setUseMouseMode(true);
-    _dataBuffer.Clear();
-    _filteredDataBuffer.Clear();
+    lock (_bufferAccessLocker) _dataBuffer.Clear();
+    lock (_filteredBufferAccessLocker) _filteredDataBuffer.Clear();
     // Mouse mode needs no USB arrival or removal notices.
     EvteVio.Win32Usb.UnregisterForUsbEvents(_usbEventHandle);
     Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : SwitchToMouseMode 999", System.DateTime.Now));
@@ -518,8 +519,8 @@ namespace MediBalancePro
       _windowHandle = IntPtr.Zero;
       DisconnectFromMBPComDevice();
 
-      _dataBuffer.Clear();
-      _filteredDataBuffer.Clear();
+      lock (_bufferAccessLocker) _dataBuffer.Clear();
+      lock (_filteredBufferAccessLocker) _filteredDataBuffer.Clear();
 
       EvteVio.Win32Usb.UnregisterForUsbEvents(_usbEventHandle);
       Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Disconnect 999", System.DateTime.Now));
@@ -867,6 +868,7 @@ namespace MediBalancePro
       if (bDisposing == true)
       {
         Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Dispose (bool) 010 - finalize", System.DateTime.Now));
+        _timerReading.Stop();
 		MBP_ComPortDll.Finalize();
 
         if (_mbpComDevice != null)
@@ -874,6 +876,13 @@ namespace MediBalancePro
           _mbpComDevice.DataRecieved -= new DataRecievedEventHandler(_mbpComDevice_DataRecieved);
           _mbpComDevice.Dispose();
           _mbpComDevice = null;
+        }
+
+        if (_traceDumpListener != null)
+        {
+          Trace.Listeners.Remove(_traceDumpListener);
+          _traceDumpListener.Close();
+          _traceDumpListener = null;
         }
       }
       Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Dispose (bool) 999", System.DateTime.Now));
