@@ -14,7 +14,7 @@
 #define CXC_GOT_NEW_STATE 1
 #define CXC_VERSION_1 0x100
 #define CXC_VERSION_2 0x200
-#define MAX_ITEMS 256
+#define MAX_ITEMS 1024
 
 struct state { float last, min, max; int32_t span; };                         /* 16 bytes */
 struct format { int32_t maskValid, maskChanged, type; float scaleMin, scaleMax, t1, t2; }; /* 28 */
@@ -25,7 +25,7 @@ static struct state states[MAX_ITEMS];
 static struct format formats[MAX_ITEMS];
 static int num_states, num_formats;
 
-int cxcInitialize(int64_t version)
+int cxcInitialize(int32_t version)
 {
     initialized = version == CXC_VERSION_1 || version == CXC_VERSION_2;
     return initialized;

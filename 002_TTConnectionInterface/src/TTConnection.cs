@@ -55,7 +55,7 @@ namespace TTConnectionInterface
         /// </summary>
         static private byte[] stateBuffer = new byte[m_BufferSize];
         /// <summary>
-        /// At 28 bytes per record, 4096 bytes hold at most 146 formats.
+        /// At 28 bytes per record, 4096 bytes hold 146 formats; a call that asks for more grows it.
         /// </summary>
         static private byte[] formatBuffer = new byte[m_BufferSize];
 
@@ -66,7 +66,7 @@ namespace TTConnectionInterface
         /// so a signature change needs a matching name.
         /// </summary>
         [DllImport(DLL_NAME, SetLastError = true, EntryPoint = "_cxcInitialize@4")]
-        public static extern bool cxcInitialize(Int64 version);
+        public static extern bool cxcInitialize(int version);
         
         /// <summary>
         /// The address is marshalled as a BSTR to the wide-character entry point.
@@ -135,6 +135,10 @@ namespace TTConnectionInterface
             // The native count may differ from the requested count, and the loop below uses the
             // returned value, which can exceed the array if the library reports more than was
             // requested.
+            if (stateBuffer.Length < iNumStates * 16)
+            {
+                stateBuffer = new byte[iNumStates * 16];
+            }
             int ret = _cxcGetStates(stateBuffer, ref iNumStates, 0);
 
             if (ret <= 0)
@@ -178,6 +182,10 @@ namespace TTConnectionInterface
                 }
             }
 
+            if (formatBuffer.Length < iNumFormats * 28)
+            {
+                formatBuffer = new byte[iNumFormats * 28];
+            }
             bool bRet = _cxcGetFormats(formatBuffer, ref iNumFormats, 0);
 
             if (bRet)

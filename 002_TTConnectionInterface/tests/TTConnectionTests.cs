@@ -92,6 +92,30 @@ namespace TTConnectionInterface.Tests
         }
 
         [Fact]
+        public void GivesMoreStatesAndFormatsThanTheFirstBuffersHold()
+        {
+            string[] lines = new string[600];
+            for (int i = 0; i < 300; i++)
+            {
+                lines[2 * i] = "action " + i + " 0 1 " + i;
+                lines[2 * i + 1] = "format " + i + " 0 1 0 1 0 0";
+            }
+            File.WriteAllLines(_session, lines);
+            Connect();
+            CXC_ACTION_STATE[] states = null;
+            CXC_ACTION_FORMAT[] formats = null;
+            int stateCount = 300, formatCount = 300;
+
+            Assert.Equal(TTConnection.CXC_GOT_NEW_STATE, TTConnection.cxcGetStates(ref states, ref stateCount));
+            Assert.True(TTConnection.cxcGetFormats(ref formats, ref formatCount));
+
+            Assert.Equal(new[] { 300, 300 }, new[] { stateCount, formatCount });
+            Assert.Equal(299f, states[299].nLast);
+            Assert.Equal(299, states[299].cSpan);
+            Assert.Equal(299, formats[299].MaskValid);
+        }
+
+        [Fact]
         public void GivesTheSessionModeAndState()
         {
             Connect();
