@@ -47,13 +47,14 @@ namespace EvteVio
                 if (_port != null)
                 {
                     bool exit = false;
+                    int attempts = 0;
                     Console.Write("COMDevice: Trying to close port...");
                     while (!exit)
                     {
                         try
                         {
-                            // Close is retried until it throws no exception, and only then is the
-                            // port disposed.
+                            // Close is tried up to 10 times, until it throws no exception; the
+                            // port is disposed either way.
                             _port.Close();
                             exit = true;
                             Console.WriteLine(" Success!");
@@ -61,6 +62,7 @@ namespace EvteVio
                         catch
                         {
                             Console.Write(".");
+                            exit = ++attempts >= 10;
                         }
                     }
                     _port.Dispose();
@@ -210,8 +212,11 @@ namespace EvteVio
             {   // issue the event
                 EventArgs args = new EventArgs();
                 // BeginInvoke raises the event on a thread-pool thread without waiting. It needs a
-                // delegate with exactly one target, so only one handler may subscribe.
-                this.OnDeviceRemoved.BeginInvoke(this, args, null, null);
+                // delegate with exactly one target, so each handler is invoked on its own.
+                foreach (EventHandler handler in this.OnDeviceRemoved.GetInvocationList())
+                {
+                    handler.BeginInvoke(this, args, null, null);
+                }
             }
         }
 
