@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.IO;
@@ -145,7 +144,7 @@ namespace MediBalancePro
       _filteredDataBuffer = new LinkedList<PointF>();
       _bufferLength = 10000;
       // The centre of the board's 0..65535 range; Origin is measured against it.
-      Origin = new PointF((float)32767.5, (float)32767.5);
+      Origin = new PointF(32767.5f, 32767.5f);
       Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager() 999", System.DateTime.Now));
 	}
 	
@@ -390,7 +389,7 @@ namespace MediBalancePro
       // Was a data timeout
       if (m.Msg == 1126)
       {
-        Trace.WriteLine(string.Format("{0} MBPDLL -- WndProc : ERROR TimeOut 200: msg={1}, lp={2}, wp={3}", System.DateTime.Now, m.Msg, (int)(IntPtr)m.LParam, (int)(IntPtr)m.WParam));
+        Trace.WriteLine(string.Format("{0} MBPDLL -- WndProc : ERROR TimeOut 200: msg={1}, lp={2}, wp={3}", System.DateTime.Now, m.Msg, (int)m.LParam, (int)m.WParam));
         OnDataTimeOut(new EventArgs());
         return true;
       }
@@ -563,7 +562,7 @@ namespace MediBalancePro
       }
       ErrorCounter = 0;
 
-      PointF currentPoint = new PointF((float)args.X, (float)args.Y);
+      PointF currentPoint = new PointF(args.X, args.Y);
 
       currentPoint = pointRecalculation(currentPoint);
 
@@ -588,7 +587,7 @@ namespace MediBalancePro
 
       // The filtered buffer is filled only when a filter is set. Without one, the event gets the
       // raw point twice and a false flag.
-      PointF filteredData = (DataFilter != null) ? (PointF)DataFilter.ProcessData(currentPoint) : currentPoint;
+      PointF filteredData = (DataFilter != null) ? DataFilter.ProcessData(currentPoint) : currentPoint;
 
       
       // fill the data buffer
@@ -667,7 +666,7 @@ namespace MediBalancePro
         }
       }
 
-      PointF filteredData = (DataFilter != null) ? (PointF)DataFilter.ProcessData(tmpPoint) : tmpPoint;
+      PointF filteredData = (DataFilter != null) ? DataFilter.ProcessData(tmpPoint) : tmpPoint;
 
 
       if (DataFilter != null)
@@ -693,7 +692,7 @@ namespace MediBalancePro
       
       _dataCounter++;
 
-      PointF filteredData = (DataFilter != null) ? (PointF)DataFilter.ProcessData(tmpPoint) : tmpPoint;
+      PointF filteredData = (DataFilter != null) ? DataFilter.ProcessData(tmpPoint) : tmpPoint;
 
       lock (_bufferAccessLocker)
       {
@@ -721,13 +720,7 @@ namespace MediBalancePro
     
     private Point getFakeData()
     {
-      Point tmpPoint = new Point();
-
-      Point res = System.Windows.Forms.Cursor.Position;
-      tmpPoint.X = res.X;
-      tmpPoint.Y = Cursor.Position.Y;
-
-      return tmpPoint;
+      return Cursor.Position;
     }
 
     
@@ -738,11 +731,11 @@ namespace MediBalancePro
 
       // The origin must go back to the centre before sampling. Otherwise the averaged points would
       // already be shifted by the old origin, and the new origin would be measured relative to it.
-      Origin = new PointF((float)32767.5, (float)32767.5);
+      Origin = new PointF(32767.5f, 32767.5f);
 
       IsOriginCalibrated = false;
       IsCalibrated = false;
-      tmpData = new PointF((float)0, (float)0);
+      tmpData = new PointF(0, 0);
       _nbStepData = 0;
       _calibrating = true;
 
@@ -813,7 +806,7 @@ namespace MediBalancePro
         {
 
           Trace.WriteLineIf(true, string.Format("{0}: calibrate stops", System.DateTime.Now));
-          this.Origin = new PointF((float)(tmpData.X / _nbStepData), (float)(tmpData.Y / _nbStepData));
+          this.Origin = new PointF(tmpData.X / _nbStepData, tmpData.Y / _nbStepData);
           // Removing a new delegate instance works because delegates compare by target and method.
           // The invocation already running still finishes.
           this.NewData -= new NewDataEventHandler(calibOrigin);
