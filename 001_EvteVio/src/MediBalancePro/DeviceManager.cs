@@ -158,37 +158,37 @@ namespace MediBalancePro
     /// </summary>
     public PointF GetCurrentValueInBuffer()
     {
-      PointF firstEntry;
+      PointF lastEntry;
       lock (_bufferAccessLocker)
       {
         if (_dataBuffer.Count > 0)
         {
-          firstEntry = _dataBuffer.Last.Value;
+          lastEntry = _dataBuffer.Last.Value;
         }
         else
         {
-          firstEntry = new PointF(float.NaN, float.NaN);
+          lastEntry = new PointF(float.NaN, float.NaN);
         }
       }
-      return firstEntry;
+      return lastEntry;
     }
 
     public PointF GetCurrentFilteredValueInBuffer()
     {
-      PointF firstEntry;
+      PointF lastEntry;
 
       lock (_filteredBufferAccessLocker)
       {
         if (_filteredDataBuffer.Count > 0)
         {
-          firstEntry = _filteredDataBuffer.Last.Value;
+          lastEntry = _filteredDataBuffer.Last.Value;
         }
         else
         {
-          firstEntry = new PointF(float.NaN, float.NaN);
+          lastEntry = new PointF(float.NaN, float.NaN);
         }
       }
-      return firstEntry;
+      return lastEntry;
     }
 
     /// <summary>
@@ -321,11 +321,11 @@ namespace MediBalancePro
     Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Connect 000", System.DateTime.Now));
     _windowHandle = windowHandle;
     //put the _useThread inside as a parameter to decide if threading should run or not
-    int returnValue = (_useThread ? 0 : 1);
+    int noThread = (_useThread ? 0 : 1);
     Trace.WriteLineIf(false, string.Format("{0} MBPDLL.DeviceManager : Connect 010 : MBP_ComPortDll.Initialize : WindowHandle: {1} / logPath:{2} / waitTime: {3}", System.DateTime.Now, _windowHandle, _logFilePath, _waitForConnectTimeInMilliseconds));
     // Initialize must run before setUseMouseMode(false). That call creates the device object only
     // if the dll reports a connection.
-    int errorCode = MBP_ComPortDll.Initialize(_windowHandle, returnValue, _logFilePath, _waitForConnectTimeInMilliseconds);
+    int errorCode = MBP_ComPortDll.Initialize(_windowHandle, noThread, _logFilePath, _waitForConnectTimeInMilliseconds);
     _usbEventHandle = EvteVio.Win32Usb.RegisterForUsbEvents(_windowHandle, UsbDevicesGuid);
     //set _useMouseMode = false
     setUseMouseMode(false);
@@ -735,7 +735,7 @@ namespace MediBalancePro
 
       IsOriginCalibrated = false;
       IsCalibrated = false;
-      tmpData = new PointF(0, 0);
+      calibSum = new PointF(0, 0);
       _nbStepData = 0;
       _calibrating = true;
 
@@ -784,7 +784,7 @@ namespace MediBalancePro
 	
     private bool _calibrating = false;
 
-    private PointF tmpData;
+    private PointF calibSum;
     
     protected void calibOrigin(Object sender, NewDataEventArgs args)
     {
@@ -796,8 +796,8 @@ namespace MediBalancePro
         // Samples can still be arriving after the handler is removed, so the flag is rechecked
         // under the lock.
         if (!_calibrating) return;
-        tmpData.X = tmpData.X + args.Data.X;
-        tmpData.Y = tmpData.Y + args.Data.Y;
+        calibSum.X = calibSum.X + args.Data.X;
+        calibSum.Y = calibSum.Y + args.Data.Y;
 
         // Post-increment: the test sees the old count, so the average runs over 601 samples. On
         // the 601st sample the count is 600, the test passes, and the count becomes 601, which is
@@ -806,7 +806,7 @@ namespace MediBalancePro
         {
 
           Trace.WriteLineIf(true, string.Format("{0}: calibrate stops", System.DateTime.Now));
-          this.Origin = new PointF(tmpData.X / _nbStepData, tmpData.Y / _nbStepData);
+          this.Origin = new PointF(calibSum.X / _nbStepData, calibSum.Y / _nbStepData);
           // Removing a new delegate instance works because delegates compare by target and method.
           // The invocation already running still finishes.
           this.NewData -= new NewDataEventHandler(calibOrigin);
