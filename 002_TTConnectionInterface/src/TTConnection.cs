@@ -82,7 +82,7 @@ namespace TTConnectionInterface
         private static extern int _cxcGetStates(byte[] states, ref int iNumStates, int iStartFrom);
 
         [DllImport(DLL_NAME, SetLastError = true, EntryPoint = "_cxcGetFormats@12")]
-        private static extern bool _cxcGetFormats(byte[] states, ref int iNumStates, int iStartFrom);
+        private static extern bool _cxcGetFormats(byte[] formats, ref int iNumFormats, int iStartFrom);
 
         [DllImport(DLL_NAME, SetLastError = true, EntryPoint = "_cxcDisconnect@0")]
         public static extern void cxcDisconnect();
